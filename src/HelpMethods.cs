@@ -195,7 +195,7 @@ namespace BRARETIA.SmtpSmsProcessor
 
 
 
-                SmtpClient client = new SmtpClient();
+                using SmtpClient client = new SmtpClient();
                 client.Port = port;
                 client.Credentials = new System.Net.NetworkCredential(user, pass);
                 client.DeliveryMethod = SmtpDeliveryMethod.Network;
@@ -231,7 +231,7 @@ namespace BRARETIA.SmtpSmsProcessor
                 email = email.Replace("<", "");
 
                 var addr = new System.Net.Mail.MailAddress(email);
-                return addr.Address == email;
+                return addr.Address == email.Trim();
             }
             catch
             {

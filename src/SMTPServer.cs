@@ -175,7 +175,7 @@ namespace BRARETIA.SmtpSmsProcessor
                             }
 
 
-                            if (outboundEmailz.subject == null && outboundEmailz.body == null)
+                            if (outboundEmailz.subject == null && string.IsNullOrEmpty(outboundEmailz.body))
                             {
                                 Logger.LogDebug(LogCategory.Processor, "BRARETIA-SMS - Received message that was blank: ");
                                 writer.WriteLine("250 OK");
