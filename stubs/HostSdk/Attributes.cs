@@ -8,10 +8,7 @@ namespace Mongoose.Common.Attributes
     {
         public TooltipAttribute(string text)
         {
-            Text = text;
         }
-
-        public string Text { get; }
     }
 
     [AttributeUsage(AttributeTargets.Property)]
