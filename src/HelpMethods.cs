@@ -21,14 +21,13 @@ namespace BRARETIA.SmtpSmsProcessor
     {
         public static string MakeHttpRequest(string url)
         {
-            System.Net.ServicePointManager.ServerCertificateValidationCallback += (sender, cert, chain, sslPolicyErrors) =>
-            {
-                return true;
-            };
-
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
             var httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
+            httpWebRequest.ServerCertificateValidationCallback = (sender, cert, chain, sslPolicyErrors) =>
+            {
+                return true;
+            };
             httpWebRequest.Method = "Get";
             httpWebRequest.KeepAlive = false;
             httpWebRequest.Timeout = 20000;
@@ -63,7 +62,7 @@ namespace BRARETIA.SmtpSmsProcessor
             //http://[device_ip]/cgi-bin/sms_list?username=[user_name]&password=[user_password][&outputformat=[output_format]]   
             var url = "http://" + deviceIp + "/cgi-bin/sms_list?username=" + username + "&password=" + password;
             string onlyOneMessage = MakeHttpRequest(url);
-            onlyOneMessage = (onlyOneMessage ?? "").Replace("\n", ",");
+            onlyOneMessage = onlyOneMessage ?? "";
 
             TextMessage returnmessage = new TextMessage();
 
@@ -74,7 +73,11 @@ namespace BRARETIA.SmtpSmsProcessor
 
             Logger.LogDebug(LogCategory.Processor, "Teltonika, Response from SMS Device when reading message was: " + onlyOneMessage);
 
-            string[] text = onlyOneMessage.Split(',');
+            string[] text = onlyOneMessage.Split('\n');
+            if (text.Length < 5)
+            {
+                return returnmessage;
+            }
             returnmessage.Index = text[0].Replace("Index: ", "");
             returnmessage.Date = text[1].Replace("Date: ", "");
             returnmessage.Sender = text[2].Replace("Sender: ", "");
@@ -175,7 +178,7 @@ namespace BRARETIA.SmtpSmsProcessor
                 Logger.LogDebug(LogCategory.Processor,"BRARETIA-SMS - Email Body:" + outboundEmail.body);
 
 
-                MailMessage mail = new MailMessage();
+                using MailMessage mail = new MailMessage();
                 MailAddress ownEmail = new MailAddress(outboundEmail.Sender);
                 mail.From = ownEmail;
 

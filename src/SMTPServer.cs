@@ -130,7 +130,7 @@ namespace BRARETIA.SmtpSmsProcessor
                                 } 
                                 else if (line.StartsWith("\t"))
                                 {
-                                    string tempReceivers = line.Substring(2);
+                                    string tempReceivers = line.Substring(1);
 
                                     if (tempReceivers != "")
                                     { 
@@ -211,7 +211,7 @@ namespace BRARETIA.SmtpSmsProcessor
 
                             if (passthrough)
                             {
-                                if (!outboundEmailz.subject.Contains(SmsOnlyString) || outboundEmailz.subject.Contains(EmailOnlyString))
+                                if (!(outboundEmailz.subject ?? "").Contains(SmsOnlyString) || (outboundEmailz.subject ?? "").Contains(EmailOnlyString))
                                 {
                                     Logger.LogDebug(LogCategory.Processor, "BRARETIA-SMS - Attemting to send SMTP mail to other SMTP server");
                                     smtpSent = HelpMethods.SendEmail(outboundEmailz, SmtpPort, SmtpUser, SmtpPass, SmtpEndPoint);
@@ -224,7 +224,7 @@ namespace BRARETIA.SmtpSmsProcessor
                             if (outboundEmailz.mobileNumbers != null)
                             { 
 
-                                if ((passthrough && !outboundEmailz.subject.Contains(EmailOnlyString)) || !passthrough)
+                                if ((passthrough && !(outboundEmailz.subject ?? "").Contains(EmailOnlyString)) || !passthrough)
                                 {
 
                                     bool smssent = false;
@@ -277,12 +277,12 @@ namespace BRARETIA.SmtpSmsProcessor
                             break;
 
                         case "RCPT":
-                            if (i != 0) writer.WriteLine("250 OK");
+                            writer.WriteLine("250 OK");
                             i++;
                             break;
 
                         case "EHLO":
-                            writer.WriteLine("250 Hello [" + LocalSmtpEndpoint + "]");
+                            writer.WriteLine("250-Hello [" + LocalSmtpEndpoint + "]");
                             writer.WriteLine("250-SEND");
                             writer.WriteLine("250-SOML");
                             writer.WriteLine("250-TURN");

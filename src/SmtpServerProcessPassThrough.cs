@@ -51,6 +51,7 @@ namespace BRARETIA.SmtpSmsProcessor
 
         [Required]
         [DefaultValue("YOUR_PASSWORD")] 
+        [EncryptedString]
         [Tooltip("The Actual SMTP Server password if used")]
         public string RemoteSmtpServerPassword { get; set; }
 
@@ -108,6 +109,11 @@ namespace BRARETIA.SmtpSmsProcessor
             {
                 try
                 {
+                    if (!tcpListener.Pending())
+                    {
+                        Thread.Sleep(100);
+                        continue;
+                    }
                     var accept = tcpListener.AcceptTcpClient();
                     var server = new SMTPServer(accept, true, SmsGatewayAddress, SmsGatewayUserName, SmsGatewayPassword, RemoteSmtpPort, RemoteSmtpServerUser, RemoteSmtpServerPassword, RemoteSmtpServerAddress, SmsOnlyString, LocalSmtpIpAddress, EmailOnlyString);
                     Thread t = new Thread(new ThreadStart(server.Run));
@@ -120,7 +126,7 @@ namespace BRARETIA.SmtpSmsProcessor
 
             }
 
-
+            tcpListener.Stop();
             return new List<Prompt>();
         }
 

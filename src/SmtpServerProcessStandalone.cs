@@ -64,6 +64,11 @@ namespace BRARETIA.SmtpSmsProcessor
 
             while (!IsCancellationRequested)
             {
+                if (!tcpListener1.Pending())
+                {
+                    Thread.Sleep(100);
+                    continue;
+                }
                 var accept = tcpListener1.AcceptTcpClient();
                 var server = new SMTPServer(accept, false, SmsGatewayAddress, SmsGatewayUserName, SmsGatewayPassword, 0, "", "", "", "Thisshouldneverbeinsibject", LocalSmtpIpAddress, "");
                 Thread t = new Thread(new ThreadStart(server.Run));
@@ -71,6 +76,7 @@ namespace BRARETIA.SmtpSmsProcessor
                 
             }
 
+            tcpListener1.Stop();
             return new List<Prompt>();
         }
     }

@@ -33,7 +33,7 @@ namespace BRARETIA.SmtpSmsProcessor.Tests
             var address = "127.0.0.1:" + gateway.Port;
             Assert.Null(HelpMethods.ReadMessages(address, "admin", "secret").Index);
 
-            gateway.Receive("+447700900123", "Boiler 2 reset");
+            gateway.Receive("+447700900123", "Boiler 2 reset, pressure low");
             gateway.Receive("07700900999", "Second");
             var first = gateway.Inbox[0];
 
@@ -42,7 +42,7 @@ namespace BRARETIA.SmtpSmsProcessor.Tests
             Assert.Equal(first.Index.ToString(), message.Index);
             Assert.Equal(first.Date, message.Date);
             Assert.Equal("07700900123", message.Sender);
-            Assert.Equal("Boiler 2 reset", message.Text);
+            Assert.Equal("Boiler 2 reset, pressure low", message.Text);
             Assert.Equal("unread", message.Status);
             Assert.Equal("Second", Assert.Single(gateway.Inbox).Text);
         }
