@@ -85,7 +85,7 @@ namespace BRARETIA.SmtpSmsProcessor
                             line = reader.ReadLine();
                             // Read timestamp
 
-                            Email outboundEmailz = new Email();
+                            Email outboundEmail = new Email();
 
 
                             line = reader.ReadLine();     
@@ -96,22 +96,22 @@ namespace BRARETIA.SmtpSmsProcessor
 
                                 if (line.StartsWith("Content-Tran"))
                                 {
-                                    outboundEmailz.contentEndcoding = line.Substring(27);
+                                    outboundEmail.contentEndcoding = line.Substring(27);
                                     
 
                                 } else if (line.StartsWith("Date:"))
                                 {
-                                    outboundEmailz.timeStamp = line.Substring(5);
+                                    outboundEmail.timeStamp = line.Substring(5);
                                     
 
                                 } else if (line.StartsWith("From:"))
                                 { 
-                                    outboundEmailz.Sender = line.Substring(6);
+                                    outboundEmail.Sender = line.Substring(6);
                                     
 
                                 } else if (line.StartsWith("Subject:"))
                                 { 
-                                    outboundEmailz.subject = line.Substring(9);
+                                    outboundEmail.subject = line.Substring(9);
                                     
 
                                 } else if (line.StartsWith("To:"))                                
@@ -122,7 +122,7 @@ namespace BRARETIA.SmtpSmsProcessor
                                         
                                         var contactNumbers = tempReceivers.Split(',');
 
-                                        outboundEmailz.receivers.AddRange(contactNumbers);
+                                        outboundEmail.receivers.AddRange(contactNumbers);
 
                                         
                                     }
@@ -135,37 +135,37 @@ namespace BRARETIA.SmtpSmsProcessor
                                     if (tempReceivers != "")
                                     { 
                                         var contactNumbers = tempReceivers.Split(',');
-                                        outboundEmailz.receivers.AddRange(contactNumbers);
+                                        outboundEmail.receivers.AddRange(contactNumbers);
                                     }
 
                                 }
 
                                 else if (line.StartsWith("Content-Type"))
                                 { 
-                                    outboundEmailz.contentType = line.Substring(14);
+                                    outboundEmail.contentType = line.Substring(14);
                                     
 
                                 } else if (line.StartsWith("Mime-Version:"))
                                 {
-                                    outboundEmailz.mimeVersion = line.Substring(14);
+                                    outboundEmail.mimeVersion = line.Substring(14);
 
                                 } else if (line.StartsWith("--MIME_bound"))
                                 {
                                     
                                 } else if (line.StartsWith("Content-Disposition:"))
                                 {
-                                    outboundEmailz.contentDisposition = line.Substring(21);
+                                    outboundEmail.contentDisposition = line.Substring(21);
                                     
                                 } else
                                 {
                                     //BOdy of Text message
                                     if (line.EndsWith("="))
                                     {                                        
-                                        outboundEmailz.body += line.Remove(line.Length - 1);
+                                        outboundEmail.body += line.Remove(line.Length - 1);
                                     }
                                     else
                                     {
-                                        outboundEmailz.body += line;
+                                        outboundEmail.body += line;
                                     }
                                 }
                               
@@ -175,7 +175,7 @@ namespace BRARETIA.SmtpSmsProcessor
                             }
 
 
-                            if (outboundEmailz.subject == null && string.IsNullOrEmpty(outboundEmailz.body))
+                            if (outboundEmail.subject == null && string.IsNullOrEmpty(outboundEmail.body))
                             {
                                 Logger.LogDebug(LogCategory.Processor, "BRARETIA-SMS - Received message that was blank: ");
                                 writer.WriteLine("250 OK");
@@ -183,12 +183,12 @@ namespace BRARETIA.SmtpSmsProcessor
                             }
                                 
 
-                            Logger.LogInfo(LogCategory.Processor, "BRARETIA-SMS - Received email with subject: " + outboundEmailz.subject + " and message:" + outboundEmailz.body);
+                            Logger.LogInfo(LogCategory.Processor, "BRARETIA-SMS - Received email with subject: " + outboundEmail.subject + " and message:" + outboundEmail.body);
 
 
 
 
-                            foreach (string receiver in outboundEmailz.receivers)
+                            foreach (string receiver in outboundEmail.receivers)
                             {
                                 if (receiver.Contains("(") && receiver.Contains(")"))
                                 {
@@ -196,7 +196,7 @@ namespace BRARETIA.SmtpSmsProcessor
                                     var firstbracket = receiver.IndexOf("(");
                                     var secondbracket = receiver.IndexOf(")", firstbracket);
 
-                                    outboundEmailz.mobileNumbers.Add(receiver.Substring(firstbracket + 1, secondbracket - firstbracket - 1));
+                                    outboundEmail.mobileNumbers.Add(receiver.Substring(firstbracket + 1, secondbracket - firstbracket - 1));
 
 
 
@@ -211,33 +211,33 @@ namespace BRARETIA.SmtpSmsProcessor
 
                             if (passthrough)
                             {
-                                if (!(outboundEmailz.subject ?? "").Contains(SmsOnlyString) || (outboundEmailz.subject ?? "").Contains(EmailOnlyString))
+                                if (!(outboundEmail.subject ?? "").Contains(SmsOnlyString) || (outboundEmail.subject ?? "").Contains(EmailOnlyString))
                                 {
                                     Logger.LogDebug(LogCategory.Processor, "BRARETIA-SMS - Attemting to send SMTP mail to other SMTP server");
-                                    smtpSent = HelpMethods.SendEmail(outboundEmailz, SmtpPort, SmtpUser, SmtpPass, SmtpEndPoint);
+                                    smtpSent = HelpMethods.SendEmail(outboundEmail, SmtpPort, SmtpUser, SmtpPass, SmtpEndPoint);
 
                                 }
 
                             }
                             
 
-                            if (outboundEmailz.mobileNumbers != null)
+                            if (outboundEmail.mobileNumbers != null)
                             { 
 
-                                if ((passthrough && !(outboundEmailz.subject ?? "").Contains(EmailOnlyString)) || !passthrough)
+                                if ((passthrough && !(outboundEmail.subject ?? "").Contains(EmailOnlyString)) || !passthrough)
                                 {
 
                                     bool smssent = false;
                                     
                                     int firstOne = 1;
                                     
-                                    foreach(string mobileNumber in outboundEmailz.mobileNumbers)
+                                    foreach(string mobileNumber in outboundEmail.mobileNumbers)
                                     { 
                                         
                                         if (mobileNumber != "")
                                         {                                         
                                         
-                                            smssent = HelpMethods.SendMessage(SmsAddress, SmsUser, SmsPass, outboundEmailz.body, mobileNumber);
+                                            smssent = HelpMethods.SendMessage(SmsAddress, SmsUser, SmsPass, outboundEmail.body, mobileNumber);
 
                                             if (smssent && firstOne == 1)
                                             {                                                
