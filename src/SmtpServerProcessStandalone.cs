@@ -50,11 +50,11 @@ namespace BRARETIA.SmtpSmsProcessor
         protected override IEnumerable<Prompt> Execute_Subclass()
         {
 
-            TcpListener tcpListener1 = new TcpListener(IPAddress.Parse(LocalSmtpIpAddress), LocalSmtpPort);
+            TcpListener tcpListener = new TcpListener(IPAddress.Parse(LocalSmtpIpAddress), LocalSmtpPort);
 
             try
             {
-                tcpListener1.Start();
+                tcpListener.Start();
             }
             catch (Exception e)
             {
@@ -64,19 +64,19 @@ namespace BRARETIA.SmtpSmsProcessor
 
             while (!IsCancellationRequested)
             {
-                if (!tcpListener1.Pending())
+                if (!tcpListener.Pending())
                 {
                     Thread.Sleep(100);
                     continue;
                 }
-                var accept = tcpListener1.AcceptTcpClient();
+                var accept = tcpListener.AcceptTcpClient();
                 var server = new SMTPServer(accept, false, SmsGatewayAddress, SmsGatewayUserName, SmsGatewayPassword, 0, "", "", "", "Thisshouldneverbeinsibject", LocalSmtpIpAddress, "");
                 Thread t = new Thread(new ThreadStart(server.Run));
                 t.Start();
                 
             }
 
-            tcpListener1.Stop();
+            tcpListener.Stop();
             return new List<Prompt>();
         }
     }
