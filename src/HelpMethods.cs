@@ -34,7 +34,7 @@ namespace BRARETIA.SmtpSmsProcessor
 
             try
             {
-                var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                var httpResponse = httpWebRequest.GetResponse();
                 string result = "";
                 using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
                 {

@@ -67,9 +67,6 @@ namespace BRARETIA.SmtpSmsProcessor
 
                 writer.WriteLine("220 localhost -- Fake proxy server");
 
-                int i = 0;
-
-
                 for (string line = reader.ReadLine(); line != null; line = reader.ReadLine())
                 {
                     Console.Error.WriteLine("Read line {0}", line);
@@ -278,7 +275,6 @@ namespace BRARETIA.SmtpSmsProcessor
 
                         case "RCPT":
                             writer.WriteLine("250 OK");
-                            i++;
                             break;
 
                         case "EHLO":
