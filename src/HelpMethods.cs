@@ -61,19 +61,19 @@ namespace BRARETIA.SmtpSmsProcessor
             //CGI Auth Docs
             //http://[device_ip]/cgi-bin/sms_list?username=[user_name]&password=[user_password][&outputformat=[output_format]]   
             var url = "http://" + deviceIp + "/cgi-bin/sms_list?username=" + username + "&password=" + password;
-            string onlyOneMessage = MakeHttpRequest(url);
-            onlyOneMessage = onlyOneMessage ?? "";
+            string response = MakeHttpRequest(url);
+            response = response ?? "";
 
             TextMessage returnmessage = new TextMessage();
 
-            if (onlyOneMessage == "")
+            if (response == "")
             {
                 return returnmessage;
             }
 
-            Logger.LogDebug(LogCategory.Processor, "Teltonika, Response from SMS Device when reading message was: " + onlyOneMessage);
+            Logger.LogDebug(LogCategory.Processor, "Teltonika, Response from SMS Device when reading message was: " + response);
 
-            string[] text = onlyOneMessage.Split('\n');
+            string[] text = response.Split('\n');
             if (text.Length < 5)
             {
                 return returnmessage;
@@ -96,9 +96,9 @@ namespace BRARETIA.SmtpSmsProcessor
         public static String DeleteMessage(string deviceIp, string username, string password, string id)
         {
             var url = "http://" + deviceIp + "/cgi-bin/sms_delete?username=" + username + "&password=" + password + "&number=" + id;
-            var messages = MakeHttpRequest(url);
-            Logger.LogDebug(LogCategory.Processor, "Teltonika, Response from SMS Device when Deleting message was: " + messages);
-            return messages;
+            var response = MakeHttpRequest(url);
+            Logger.LogDebug(LogCategory.Processor, "Teltonika, Response from SMS Device when Deleting message was: " + response);
+            return response;
         }
 
         public static List<AlarmResultItem> ReadEwsAlarmsActive(AlarmItemReader alarmItemReader)
